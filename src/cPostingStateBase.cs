@@ -1,0 +1,13 @@
+namespace nsLanneVel
+{
+	/// <summary>
+	/// Common base type for the HTTP and serial posting states.
+	/// </summary>
+	internal class cPostingStateBase
+	{
+		public cPostingStateBase()
+		{
+		}
+
+	}
+}
