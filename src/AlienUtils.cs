@@ -722,7 +722,7 @@ namespace nsLanneVel
                 XmlNode root = doc.DocumentElement;  //<Alien-RFID-Reader-Notification>
                 if (root.HasChildNodes)
                 {
-                    XmlNode notifNode = root.FirstChild;  // <Reader>
+                    XmlNode notifNode = root.FirstChild.FirstChild;  // the fields inside <Reader>
 
                     oRI = new ReaderInfo();
 

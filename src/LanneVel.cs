@@ -356,6 +356,123 @@ namespace nsLanneVel
         }
     }
 
+    //////////////////////////////////////////////////////////////////////
+    //  reader data: tags, notifications, IO events and reader information
+    //////////////////////////////////////////////////////////////////////
+    public class TagInfo : ITagInfo
+    {
+        private string[] masTagData = new string[4];
+
+        public TagInfo() { }
+
+        public TagInfo(TagInfo tag)
+        {
+            TagID = tag.TagID;
+            DiscoveryTime = tag.DiscoveryTime;
+            LastSeenTime = tag.LastSeenTime;
+            Antenna = tag.Antenna;
+            ReadCount = tag.ReadCount;
+            RxAntenna = tag.RxAntenna;
+            TxAntenna = tag.TxAntenna;
+            Protocol = tag.Protocol;
+            TagCRC = tag.TagCRC;
+            NSI = tag.NSI;
+            PcWord = tag.PcWord;
+            Speed = tag.Speed;
+            RSSI = tag.RSSI;
+            Direction = tag.Direction;
+            ReaderName = tag.ReaderName;
+            HostName = tag.HostName;
+            IPAddress = tag.IPAddress;
+            MAC = tag.MAC;
+            Frequency = tag.Frequency;
+            masTagData = (string[])tag.masTagData.Clone();
+        }
+
+        public string TagID { get; set; }
+        public string DiscoveryTime { get; set; }
+        public string LastSeenTime { get; set; }
+        public int Antenna { get; set; }
+        public int ReadCount { get; set; }
+        public int RxAntenna { get; set; }
+        public int TxAntenna { get; set; }
+        public RFIDProtocol Protocol { get; set; }
+        public string TagCRC { get; set; }
+        public string NSI { get; set; }
+        public int PcWord { get; set; }
+        public double Speed { get; set; }
+        public double RSSI { get; set; }
+        public string Direction { get; set; }
+        public string ReaderName { get; set; }
+        public string HostName { get; set; }
+        public string IPAddress { get; set; }
+        public string MAC { get; set; }
+        public float Frequency { get; set; }
+
+        /// <summary>
+        /// The tag's data fields D1 to D4, at slots 0 to 3.
+        /// </summary>
+        public string[] TagData { get { return (string[])masTagData.Clone(); } }
+
+        /// <summary>
+        /// Stores data field D1 to D4 at slot 0 to 3; a slot outside that range throws.
+        /// </summary>
+        public void InsertTagData(int slot, string data)
+        {
+            masTagData[slot] = data;
+        }
+    }
+
+    public class NotifyInfo
+    {
+        public string ReaderName { get; set; }
+        public string ReaderType { get; set; }
+        public string IPAddress { get; set; }
+        public string CommandPort { get; set; }
+        public string Time { get; set; }
+        public string Reason { get; set; }
+        public string StartTriggerLines { get; set; }
+        public string StopTriggerLines { get; set; }
+        public string MACAddress { get; set; }
+        public TagInfo[] TagList { get; set; }
+    }
+
+    public class AlienIOInfo
+    {
+        public eIOType IOType { get; set; }
+        public string Time { get; set; }
+        public string Value { get; set; }
+        public string MACAddress { get; set; }
+    }
+
+    public class ReaderInfo : IReaderInfo
+    {
+        public ComInterface InterfaceType { get; set; }
+        public string IPAddress { get; set; }
+        public int TelnetPort { get; set; }
+        public int ComPort { get; set; }
+        public int BaudRate { get; set; }
+        public string Name { get; set; }
+        public string Type { get; set; }
+        public string MACAddress { get; set; }
+        public int HeartBeatTime { get; set; }
+        public string ReaderVersion { get; set; }
+    }
+
+    /// <summary>
+    /// Writes one timestamped line through System.Diagnostics.Trace when log is true.
+    /// </summary>
+    internal static class AlienLog
+    {
+        internal static void WriteLine(bool log, string message)
+        {
+            if (log)
+            {
+                System.Diagnostics.Trace.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message);
+            }
+        }
+    }
+
     /// <summary>
     /// Per-operation state for asynchronous socket calls: a 1024-byte receive buffer plus the text
     /// accumulated so far. length counts the buffered characters, which equals bytes because the
@@ -637,20 +754,25 @@ namespace nsLanneVel
                     mbInsideTimer = false;
                     return;
                 }
+            }
 
-                string resp = this.TransactSync(charOne + "\r\n");
+            // The ping is sent without moRenewLock: the write thread takes that lock after every
+            // send, so holding it here would keep the ping itself from being sent.
+            string resp = this.TransactSync(charOne + "\r\n");
 
-                if (resp != "\0")
-                {
-                    raiseDisconnected("Watchdog failed.  Closing socket...");
-                    Close(false, true);
-                    mbInsideTimer = false;
-                    return;
-                }
+            if (resp != "\0")
+            {
+                raiseDisconnected("Watchdog failed.  Closing socket...");
+                Close(false, true);
+                mbInsideTimer = false;
+                return;
+            }
+            lock (moRenewLock)
+            {
                 //  restart timer
                 mRenewTimer.Change(mRenewInterval, mRenewInterval);
-                mbInsideTimer = false;
             }
+            mbInsideTimer = false;
         }
         #endregion
 
@@ -1335,6 +1457,81 @@ namespace nsLanneVel
     internal delegate void ConnectDelegate();
     internal delegate void DisconnectDelegate(String msg);
     internal delegate void DataDelegate(String data);
+    internal delegate void MessageDelegate(String msg);
+
+    public delegate void DataReceivedEventHandler(string data);
+    public delegate void MessageReceivedEventHandler(string msg);
+    public delegate void ConnectedEventHandler();
+    public delegate void DisconnectedEventHandler(string msg);
+    public delegate void FirmwareUploadCompletedEventHandler(object upgradeState);
+    public delegate void FirmwareUploadProgressChangedEventHandler(object upgradeState);
+
+    public interface ITagInfo { }
+    public interface IReaderInfo { }
+    public interface IAlienUpgradeInfo { }
+    public interface IReaderCOM { }
+    public interface IAlienReaderEvents { }
+
+    /// <summary>
+    /// eUnknown stays first: after an upgrade the settings are saved only when the state is 0.
+    /// </summary>
+    public enum eReaderState
+    {
+        eUnknown,
+        eNone,
+        eBootInterrupted,
+        ePreambleSent,
+        eUploading,
+        eDone,
+        eRunMainApp,
+        eReady
+    }
+
+    public enum eG2Bank
+    {
+        RESERVED,
+        EPC,
+        TID,
+        USER
+    }
+
+    public enum eIOType
+    {
+        DI,
+        DO,
+        DIO,
+        DIDO
+    }
+
+    public enum eNotifyInclude
+    {
+        Tags,
+        All,
+        DIO,
+        DI,
+        DO
+    }
+
+    /// <summary>
+    /// Tag lists carry the protocol as its number.
+    /// </summary>
+    public enum RFIDProtocol
+    {
+        enumEPCglobalC0 = 0,
+        enumEPCglobalC1 = 1,
+        enumEPCglobalG2 = 2
+    }
+
+    /// <summary>
+    /// Lock and Unlock send "Lock" or "Unlock" followed by the member's name.
+    /// </summary>
+    public enum eLockTarget
+    {
+        EPC,
+        User,
+        KillPwd,
+        AccessPwd
+    }
 
     public enum ComInterface
     {

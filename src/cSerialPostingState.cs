@@ -12,7 +12,7 @@ namespace nsLanneVel
 	{
 		internal string     	msUpgradePreamble = "";
 		internal string     	msUpgradePrefix = "";
-		internal CDrameRelPort2	mComPort;
+		internal CAlienComPort2	mComPort;
         internal FileStream mFileStream;
         internal ArrayList  maUploadLines;
         internal int miBytesCount;
@@ -30,7 +30,7 @@ namespace nsLanneVel
             set  { lock (moStateLock) meReaderState = value; }
         }
 
-        internal cSerialPostingState(CDrameRelPort2 comPort, string filepath)
+        internal cSerialPostingState(CAlienComPort2 comPort, string filepath)
         {
             mComPort = comPort;
             loadFile(filepath);

@@ -11,145 +11,6 @@ using System.Collections.Generic;
 namespace nsLanneVel
 {
     /// <summary>
-    /// Class provides methods for obtaining categorized statistics from reader.
-    /// It is returned as a list by GetStatistics() method.
-    /// </summary>
-    public class AlienStatistics
-    {
-        private long mlReadCount;
-        private long mlUniqueReadCount;
-        private long mlFailedReadCount;
-        private long mlWriteCount;
-        private long mlFailedWriteCount;
-        private long mlLockCount;
-        private long mlFailedLockCount;
-        private long mlKillCount;
-        private long mlFailedKillCount;
-
-        public AlienStatistics()
-        {
-        }
-
-        public AlienStatistics(string antennaStats)
-        {
-            //A1 ReadCount 0 UniqueReadCount 0 FailedReadCount 0 WriteCount 0 FailedWriteCount 0 LockCount 0 FailedLockCount 0 KillCount 0 FailedKillCount 0
-            try
-            {
-                // The reply is split on single spaces, so the counts sit at the even positions 2,
-                // 4, … 18. For example, "A1 ReadCount 5 UniqueReadCount 2 …" gives ReadCount = 5
-                // and UniqueReadCount = 2. A reply with fewer than 19 tokens, or with runs of
-                // spaces that create empty tokens and shift the positions, fails here and is
-                // rethrown below with the raw reply attached.
-                string[] sa = antennaStats.Trim().Split(' ');
-                mlReadCount = long.Parse(sa[2]);
-                mlUniqueReadCount = long.Parse(sa[4]);
-                mlFailedReadCount = long.Parse(sa[6]);
-                mlWriteCount = long.Parse(sa[8]);
-                mlFailedWriteCount = long.Parse(sa[10]);
-                mlLockCount = long.Parse(sa[12]);
-                mlFailedLockCount = long.Parse(sa[14]);
-                mlKillCount = long.Parse(sa[16]);
-                mlFailedKillCount = long.Parse(sa[18]);
-            }
-            catch (Exception e)
-            {
-                // Any parse or index failure becomes a plain Exception carrying the whole reply
-                // text, so callers see exactly what the reader sent.
-                throw new Exception("Error parsing Statistics reply: " + antennaStats + ".  Reason: " + e.Message);
-            }
-        }
-
-        /// <summary>
-        /// Builds the summed device totals. The string is only checked for its leading "Device"
-        /// token; every count comes from the parameters and nothing is parsed from the text.
-        /// </summary>
-        public AlienStatistics(string deviceStats, 
-            long l_readCount, 
-            long l_uniqueReadCount, 
-            long l_failedReadCount, 
-            long l_writeCount,
-            long l_failedWriteCount,
-            long l_lockCount,
-            long l_failedLockCount,
-            long l_killCount,
-            long l_failedKillCount)
-        {
-            //Device ReadCount 123 UniqueReadCount 10 FailedReadCount 0 WriteCount 0 FailedWriteCount 0 LockCount 0 FailedLockCount 0 KillCount 0 FailedKillCount 0
-            string[] sa = deviceStats.Split(' ');
-            // Only the first space-separated token is checked, and it must be exactly "Device"
-            // with matching case.
-            if (sa[0] != "Device")
-            {
-                throw new Exception ("Illegal string passed to AlienStatistics constructor: " + deviceStats);
-            }
-            mlReadCount = l_readCount;
-            mlUniqueReadCount = l_uniqueReadCount;
-            mlFailedReadCount = l_failedReadCount;
-            mlWriteCount = l_writeCount;
-            mlFailedWriteCount = l_failedWriteCount;
-            mlLockCount = l_lockCount;
-            mlFailedLockCount = l_failedLockCount;
-            mlKillCount = l_killCount;
-            mlFailedKillCount = l_failedKillCount;
-        }
-
-        public long ReadCount
-        {
-            get { return mlReadCount; }
-            set { mlReadCount = value; }
-        }
-
-        public long UniqueReadCount
-        {
-            get { return mlUniqueReadCount; }
-            set { mlUniqueReadCount = value; }
-        }
-
-        public long FailedReadCount
-        {
-            get { return mlFailedReadCount; }
-            set { mlFailedReadCount = value; }
-        }
-
-        public long WriteCount
-        {
-            get { return mlWriteCount; }
-            set { mlWriteCount = value; }
-        }
-
-        public long FailedWriteCount
-        {
-            get { return mlFailedWriteCount; }
-            set { mlFailedWriteCount = value; }
-        }
-
-        public long LockCount
-        {
-            get { return mlLockCount; }
-            set { mlLockCount = value; }
-        }
-
-        public long FailedLockCount
-        {
-            get { return mlFailedLockCount; }
-            set { mlFailedLockCount = value; }
-        }
-
-        public long KillCount
-        {
-            get { return mlKillCount; }
-            set { mlKillCount = value; }
-        }
-
-        public long FailedKillCount
-        {
-            get { return mlFailedKillCount; }
-            set { mlFailedKillCount = value; }
-        }
-
-    }//eof class AlienStatistics
-
-    /// <summary>
     /// COM-visible reader. Every property getter and setter is a live command round trip through
     /// SendReceive, so each access needs an open connection and may throw on a reader error or a
     /// timeout.
@@ -4531,6 +4392,7 @@ namespace nsLanneVel
                     Thread.Sleep(10);   //time for the reporter to get the message
 
                     mbUpgradeWaitFlag = false;
+                    IsUpgrading = false;
 
                     // Puts back the data handler that was detached at the start of the upgrade.
                     mTelnetCom.DataReceived += new DataDelegate(mTelnetCom_DataReceived);    //evt handler for DataVeceived
@@ -4727,6 +4589,7 @@ namespace nsLanneVel
             lock (moUpgradeCompleteLock)
             {
                 this.mbUpgradeCompleted = false;
+                this.mbUpgradeException = false;
             }
 
             this.mbUpgradeWaitFlag = false;    //release the lock

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Threading;
+using nsLanneVel;
+using Xunit;
+
+namespace LanneVel.Tests
+{
+    /// <summary>
+    /// J10, the network firmware upgrade. The library posts to port 80 of the reader's IPAddress,
+    /// so these tests run one at a time, with the stand-in's HTTP side on 127.0.0.1:80.
+    /// </summary>
+    public class UpgradeTests
+    {
+        private static string Firmware(string name, int bytes)
+        {
+            string file = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllBytes(file, new byte[bytes]);
+            return file;
+        }
+
+        private static UpgradeInfo Upgrade(clsReader reader, string file, Action whileRunning)
+        {
+            UpgradeInfo done = null;
+            var completed = new ManualResetEvent(false);
+            reader.UpgradeComplete += info => { done = info; completed.Set(); };
+            reader.UpgradeFirmware(file);
+            whileRunning();
+            Assert.True(completed.WaitOne(180000));
+            return done;
+        }
+
+        [Fact]
+        public void UpgradeRestoresTheReader()
+        {
+            using (var standIn = StandIn.Start(80))
+            {
+                clsReader reader = StandIn.Connect(standIn);
+                //  not saved, so the reboot after the upload loses it
+                reader.Function = "Programmer";
+                string file = Firmware("good.tar.aef", 200000);
+                UpgradeInfo done = Upgrade(reader, file, () =>
+                {
+                    Assert.True(reader.IsUpgrading);
+                    var e = Assert.Throws<Exception>(() => reader.UpgradeFirmware(file));
+                    Assert.Contains("in progress", e.Message);
+                });
+
+                Assert.Equal(0, done.UploadResult);
+                Assert.Equal(0, done.UpgradeResult);
+                Assert.True(done.Reconnected);
+                Assert.True(done.StateRestored);
+                Assert.True(done.Completed);
+                Assert.Equal(100, done.PercentDone);
+                Assert.False(reader.IsUpgrading);
+                Assert.Equal("Programmer", reader.Function);
+
+                IAlienUpgradeInfo[] reports;
+                Assert.True(reader.GetCurrentUpgradeMessages(out reports) > 1);
+                reader.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void CancelDuringTheUpload()
+        {
+            using (var standIn = StandIn.Start(80))
+            {
+                clsReader reader = StandIn.Connect(standIn);
+                UpgradeInfo done = Upgrade(reader, Firmware("large.tar.aef", 64 << 20), () =>
+                {
+                    Thread.Sleep(1000);
+                    reader.CancelUpgrade();
+                });
+                Assert.True(done.Cancelled);
+                Assert.Equal(-1, done.UploadResult);
+                Assert.Equal("Operation has been cancelled by user.", done.Message);
+                Assert.False(reader.IsUpgrading);
+                reader.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void RefusalsAndARejectedFile()
+        {
+            using (var standIn = StandIn.Start(80))
+            {
+                clsReader reader = StandIn.Connect(standIn);
+                var e = Assert.Throws<Exception>(() => reader.UpgradeFirmware("firmware.bin"));
+                Assert.StartsWith("Bad firmware file name.", e.Message);
+
+                reader.SendReceive("Set ReaderType = Stand-in reader, serial family", false);
+                var reported = new ManualResetEvent(false);
+                reader.UpgradeComplete += info => reported.Set();
+                e = Assert.Throws<Exception>(() => reader.UpgradeFirmware(Firmware("other.tar.aef", 10)));
+                Assert.Contains("not supported with this method", e.Message);
+                Assert.True(reported.WaitOne(10000));
+                Assert.False(reader.IsUpgrading);
+
+                //  the next upgrade runs in full: the reader refuses the empty file
+                reader.SendReceive("Set ReaderType = Stand-in reader, network family ALR-9900", false);
+                UpgradeInfo done = Upgrade(reader, Firmware("empty.tar.aef", 0), () => { });
+                Assert.Equal(1, done.UploadResult);
+                Assert.Equal("The firmware file is empty.", done.Message);
+                Assert.True(done.Cancelled);
+                reader.Disconnect();
+            }
+        }
+    }
+}
