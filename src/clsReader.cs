@@ -4394,7 +4394,9 @@ namespace nsLanneVel
                     mbUpgradeWaitFlag = false;
                     IsUpgrading = false;
 
-                    // Puts back the data handler that was detached at the start of the upgrade.
+                    // Puts back the data handler that was detached at the start of the upgrade,
+                    // once: the completion handler may have put it back already.
+                    mTelnetCom.DataReceived -= new DataDelegate(mTelnetCom_DataReceived);
                     mTelnetCom.DataReceived += new DataDelegate(mTelnetCom_DataReceived);    //evt handler for DataVeceived
 
                     throw;
@@ -4910,7 +4912,9 @@ namespace nsLanneVel
             //LAST REPORT SENT:
             info.Completed = true;
 
-            // Puts back the data handler that was detached at the start of the upgrade.
+            // Puts back the data handler that was detached at the start of the upgrade,
+            // once: a reconnect through Connect() may have attached it to the new client already.
+            mTelnetCom.DataReceived -= new DataDelegate(mTelnetCom_DataReceived);
             mTelnetCom.DataReceived += new DataDelegate(mTelnetCom_DataReceived);    //evt handler for DataVeceived
 
             lock (this.moUpgradeInfoLock)

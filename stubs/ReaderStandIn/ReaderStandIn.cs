@@ -371,7 +371,12 @@ namespace ReaderStandIn
                     return word + " = OK";
                 case "clear":
                     if (args.ToLowerInvariant() != "taglist") return Unknown;
-                    Tags.Clear();
+                    //  the reads are forgotten; the tags stay in the field
+                    foreach (StandInTag t in Tags)
+                    {
+                        t.Count = 0;
+                        t.Discovered = DateTime.Now;
+                    }
                     return "Tag list has been cleared!";
                 case "tagstats?":
                     return string.Join("\r\n", Enumerable.Range(0, MaxAntenna + 1).Select(a =>
@@ -593,7 +598,6 @@ namespace ReaderStandIn
 
         private string TagList(string format)
         {
-            if (Tags.Count == 0) return "(No Tags)";
             const string time = "yyyy/MM/dd HH:mm:ss.fff";
             if (string.Equals(format, "XML", StringComparison.OrdinalIgnoreCase))
             {
@@ -603,6 +607,7 @@ namespace ReaderStandIn
                     "</Antenna>\r\n<ReadCount>" + t.Count + "</ReadCount>\r\n<Protocol>2</Protocol>\r\n</Alien-RFID-Tag>\r\n")) +
                     "</Alien-RFID-Tag-List>";
             }
+            if (Tags.Count == 0) return "(No Tags)";
             return string.Join("\r\n", Tags.Select(t => "Tag:" + t.Epc + ", Disc:" + t.Discovered.ToString(time) +
                 ", Last:" + t.LastSeen.ToString(time) + ", Count:" + t.Count + ", Ant:" + t.Antenna + ", Proto:2"));
         }
@@ -641,7 +646,7 @@ namespace ReaderStandIn
                 return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<Alien-RFID-Notification>\r\n" +
                     string.Concat(fields.Select(f => "<" + f + ">" + SecurityElement.Escape(Setting(f)) + "</" + f + ">\r\n")) +
                     "<Time>" + time + "</Time>\r\n<Reason>NotifyNow</Reason>\r\n" +
-                    (Tags.Count == 0 ? "<Alien-RFID-Tag-List></Alien-RFID-Tag-List>" : TagList("XML")) +
+                    TagList("XML") +
                     "\r\n</Alien-RFID-Notification>\r\n";
             }
             return "#Reader notification\r\n" + string.Concat(fields.Select(f => "#" + f + ": " + Setting(f) + "\r\n")) +

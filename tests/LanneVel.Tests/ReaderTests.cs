@@ -97,8 +97,10 @@ namespace LanneVel.Tests
                 Assert.Equal("Reader", reader.Function);
 
                 standIn.AddTag("E200 0001", 0);
+                Assert.Contains("Count:1, Ant:0", reader.TagList);
                 Assert.Contains("cleared", reader.ClearTagList());
-                Assert.Equal("(No Tags)", reader.TagList);
+                //  the reads are forgotten, the tag is still in the field
+                Assert.Matches("^Tag:E200 0001, .*, Count:1, Ant:0", reader.TagList);
 
                 //  NotifyNow sends the tag list to NotifyAddress
                 standIn.AddTag("E200 0002", 1);
@@ -116,9 +118,9 @@ namespace LanneVel.Tests
                 }
                 listener.Stop();
                 NotifyInfo info;
-                Assert.Equal(1, AlienUtils.ParseNotification(notification, out info));
+                Assert.Equal(2, AlienUtils.ParseNotification(notification, out info));
                 Assert.Equal("StandIn", info.ReaderName);
-                Assert.Equal("E200 0002", info.TagList[0].TagID);
+                Assert.Equal("E200 0002", info.TagList[1].TagID);
                 reader.Disconnect();
             }
         }
@@ -263,8 +265,11 @@ namespace LanneVel.Tests
                 Assert.Throws<Exception>(() => reader.G2Write(eG2Bank.USER, "0", "0000"));
                 reader.ProgramAlienImage("FF");
 
-                reader.ClearTagList();
-                Assert.Throws<Exception>(() => reader.ProgramEPC("E200 0005"));
+                //  the tags leave the field; an XML list of none is no list
+                standIn.Tags.Clear();
+                Assert.Contains("No tag", Assert.Throws<Exception>(() => reader.ProgramEPC("E200 0005")).Message);
+                Assert.False(reader.ParseXMLTagList(reader.TagList, out tags, false));
+                Assert.Null(tags);
                 reader.Disconnect();
             }
         }

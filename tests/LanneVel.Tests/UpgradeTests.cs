@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using nsLanneVel;
@@ -54,6 +55,14 @@ namespace LanneVel.Tests
                 Assert.Equal(100, done.PercentDone);
                 Assert.False(reader.IsUpgrading);
                 Assert.Equal("Programmer", reader.Function);
+
+                //  one reply raises DataReceived once on the reconnected client
+                var data = new BlockingCollection<string>();
+                reader.DataReceived += text => data.Add(text);
+                reader.Send("Get ReaderName", false);
+                string reply;
+                Assert.True(data.TryTake(out reply, 5000));
+                Assert.False(data.TryTake(out reply, 1000));
 
                 IAlienUpgradeInfo[] reports;
                 Assert.True(reader.GetCurrentUpgradeMessages(out reports) > 1);
