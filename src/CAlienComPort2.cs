@@ -106,6 +106,8 @@ namespace nsLanneVel
                 //  short reads, so that waiting loops see their deadline and a stop request
                 port.ReadTimeout = 100;
                 port.Open();
+                //  a reply left from before the port closed is not the answer to the next command
+                port.DiscardInBuffer();
                 mPort = port;
             }
             catch (Exception e)
