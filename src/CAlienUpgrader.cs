@@ -1234,8 +1234,8 @@ namespace nsLanneVel
 		/// <summary>
 		/// Adds reboot progress on top of the upload progress until waitSec seconds have passed
 		/// since the start. For example, with waitSec 50 and 10 s elapsed, rebootProgress = 100 -
-		/// 40*100/50 = 20, and 10 is added to progress. The additions accumulate on each pass, and
-		/// the loop ends once rebootProgress reaches 100 or goes negative.
+		/// 40*100/50 = 20, and progress + 10 is reported. Each pass reports the upload progress plus
+		/// half of rebootProgress; the loop ends once rebootProgress reaches 100 or goes negative.
 		/// </summary>
 		private void waitForReboot(int progress, int waitSec)
 		{
@@ -1264,11 +1264,9 @@ namespace nsLanneVel
 				
 				counter =  rebootProgress;
 
-				progress += (rebootProgress/2);
-				
 				lock(moUpgradeStateLock)
 				{
-					this.mUpgradeState.PercentDone= progress;
+					this.mUpgradeState.PercentDone= progress + (rebootProgress/2);
 					upgradeInfo = mUpgradeState;
 				}
 						

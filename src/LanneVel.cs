@@ -1377,8 +1377,8 @@ namespace nsLanneVel
         private void startAsyncEvents()
         {
             mStopAsyncRequestMRE.Reset();
-            ThreadPool.QueueUserWorkItem(new WaitCallback(readThreadEntryPoint));
-            ThreadPool.QueueUserWorkItem(new WaitCallback(writeThreadEntryPoint));
+            new Thread(readThreadEntryPoint) { IsBackground = true }.Start();
+            new Thread(writeThreadEntryPoint) { IsBackground = true }.Start();
             Thread.Sleep(1);
         }
 

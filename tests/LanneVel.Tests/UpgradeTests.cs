@@ -24,7 +24,7 @@ namespace LanneVel.Tests
         {
             UpgradeInfo done = null;
             var completed = new ManualResetEvent(false);
-            reader.UpgradeComplete += info => { done = info; completed.Set(); };
+            reader.UpgradeComplete += info => { done = new UpgradeInfo(info); completed.Set(); };
             reader.UpgradeFirmware(file);
             whileRunning();
             Assert.True(completed.WaitOne(180000));
@@ -40,6 +40,8 @@ namespace LanneVel.Tests
                 //  not saved, so the reboot after the upload loses it
                 reader.Function = "Programmer";
                 string file = Firmware("good.tar.aef", 200000);
+                var figures = new ConcurrentQueue<int>();
+                reader.UpgradeProgress += info => figures.Enqueue(info.PercentDone);
                 UpgradeInfo done = Upgrade(reader, file, () =>
                 {
                     Assert.True(reader.IsUpgrading);
@@ -53,6 +55,8 @@ namespace LanneVel.Tests
                 Assert.True(done.StateRestored);
                 Assert.True(done.Completed);
                 Assert.Equal(100, done.PercentDone);
+                Assert.NotEmpty(figures);
+                Assert.All(figures, percent => Assert.InRange(percent, 0, 100));
                 Assert.False(reader.IsUpgrading);
                 Assert.Equal("Programmer", reader.Function);
 
@@ -63,9 +67,6 @@ namespace LanneVel.Tests
                 string reply;
                 Assert.True(data.TryTake(out reply, 5000));
                 Assert.False(data.TryTake(out reply, 1000));
-
-                IAlienUpgradeInfo[] reports;
-                Assert.True(reader.GetCurrentUpgradeMessages(out reports) > 1);
                 reader.Disconnect();
             }
         }
@@ -85,6 +86,10 @@ namespace LanneVel.Tests
                 Assert.Equal(-1, done.UploadResult);
                 Assert.Equal("Operation has been cancelled by user.", done.Message);
                 Assert.False(reader.IsUpgrading);
+
+                //  with no UpgradeProgress handler the reports are queued
+                IAlienUpgradeInfo[] reports;
+                Assert.True(reader.GetCurrentUpgradeMessages(out reports) > 0);
                 reader.Disconnect();
             }
         }
