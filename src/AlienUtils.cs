@@ -23,9 +23,9 @@ namespace nsLanneVel
             if (sData == null) return 0;
             if (sData.Trim().Length == 0) return 0;
 
-            // A leading '<' picks the XML parser. Leading whitespace sends XML to the text parser.
-            if (sData.StartsWith("<"))
-                return ParseXMLTagList(sData, out aTagList);
+            // A leading '<', after any whitespace, picks the XML parser.
+            if (sData.TrimStart().StartsWith("<"))
+                return ParseXMLTagList(sData.TrimStart(), out aTagList);
             else
                 return ParseTextTagList(sData, out aTagList);
         }
@@ -885,7 +885,7 @@ namespace nsLanneVel
                     info = ioInfoList.Dequeue();
                 }
 
-                if (info != null)
+                if (info != null && sMac != null)
                 {
                     info.MACAddress = sMac;
                 }
@@ -1033,6 +1033,10 @@ namespace nsLanneVel
 
                             case "Data":
                                 item.Value = sValue;
+                                break;
+
+                            case "MACAddress":
+                                item.MACAddress = sValue;
                                 break;
                             // Any unknown field, including the "NewState" and "IO #" fields of the
                             // older layout, rejects the whole batch and returns null.

@@ -32,6 +32,8 @@ namespace nsLanneVel
 
         internal void Stop()
         {
+            // Dispose runs its work only once, so a stop after a restart clears the state here.
+            _serverState = _stoppedState;
             Dispose();
         }
 

@@ -237,7 +237,9 @@ namespace nsLanneVel
 
 		private void mSerialWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
-			Thread.CurrentThread.Name = "My Serial Worker";
+			// A pool thread keeps its name, and a name can be set only once.
+			if(Thread.CurrentThread.Name == null)
+				Thread.CurrentThread.Name = "My Serial Worker";
 			AlienLog.WriteLine(this.mbAlienLog, "Enterring mSerialWorker_DoWork() event-hadnler.");
 
 			BackgroundWorker worker = sender as BackgroundWorker;
@@ -410,8 +412,8 @@ namespace nsLanneVel
 					}
 
 					// Each line gets at most three attempts, and a null, empty or non-"OK" reply
-					// counts as a failure. The loop moves on to the next line either way, so at
-					// the DONE check bSucess reflects only the last line.
+					// counts as a failure. A line that fails all three ends the upload, so DONE is
+					// sent only when every line was acknowledged.
 					while((retry < 3) && (! bSucess))
 					{
 						System.Windows.Forms.Application.DoEvents();
@@ -461,6 +463,11 @@ namespace nsLanneVel
 						{
 							bSucess = true;
 						}
+					}
+
+					if(! bSucess)
+					{
+						break;
 					}
 
 					// Progress is computed before the line is counted. For example, line 50 of 200
@@ -898,7 +905,15 @@ namespace nsLanneVel
 			
 			BackgroundWorker worker = sender as BackgroundWorker;
 
-			httpLongRunningMethod(ref worker, ref e);
+			try
+			{
+				httpLongRunningMethod(ref worker, ref e);
+			}
+			finally
+			{
+				// The firmware file is closed however the run ended.
+				(e.Argument as cHttpPostingState).mFileStream.Close();
+			}
 
 			UpgradeInfo upgradeInfo = null;
 			
@@ -940,9 +955,23 @@ namespace nsLanneVel
 			byte[] buffer = new byte[state.miWriteBufferLen];
 			WebRequest webrequest = state.mWebrequest;
 		
-			// Opening the request stream starts the connection. A failure here is not caught in
-			// this method and ends the worker.
-			Stream stream = webrequest.GetRequestStream();
+			// Opening the request stream starts the connection. A failure here ends the run as an
+			// error, as a failed upload does.
+			Stream stream = null;
+			try
+			{
+				stream = webrequest.GetRequestStream();
+			}
+			catch(Exception exc)
+			{
+				lock(this.moUpgradeStateLock)
+				{
+					mUpgradeState.Message = exc.Message;
+				}
+				this.mbErrorCancellation = true;
+				this.checkCancellation(ref instance, ref e);
+				return;
+			}
 
 			
 			FileStream fileStream = state.mFileStream;
@@ -963,6 +992,8 @@ namespace nsLanneVel
 
 			if(this.checkCancellation(ref instance, ref  e))
 			{
+				// Nothing is written yet, so the request is abandoned and its stream closed.
+				webrequest.Abort();
 				return;
 			}
 
@@ -1001,7 +1032,7 @@ namespace nsLanneVel
 
 					// The file transfer covers only 0 to 50 percent, and the reboot wait covers
 					// the rest. For example, 2048 of 8192 bytes gives (25)/2 = 12.
-					progress = ((writtenBytes * 100)/length)/2;
+					progress = (int)((writtenBytes * 100L)/length)/2;
 					lock(this.moUpgradeStateLock)
 					{
 						this.mUpgradeState.PercentDone = progress;
@@ -1131,6 +1162,14 @@ namespace nsLanneVel
 								}
 								catch
 								{
+									// A second line that is no number, or no third line, is no
+									// result: the run ends as an error with the reply as message.
+									this.mUpgradeState.Message = webResponse_asString;
+									this.mbErrorCancellation = true;
+									if(this.checkCancellation(ref instance, ref e))
+									{
+										return;
+									}
 								}
 							}
 							else

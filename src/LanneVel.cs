@@ -337,14 +337,14 @@ namespace nsLanneVel
         }
 
         /// <summary>
-        /// Reads the fields without taking the lock and inserts Message without escaping, so a
-        /// message containing markup characters produces malformed XML.
+        /// Reads the fields without taking the lock. Message is escaped, so markup characters in
+        /// it keep the XML well formed.
         /// </summary>
         public string ToXML()
         {
             return "<upgradeInfo>" +
                 "<percentDone>" + miPercentDone.ToString() + "</percentDone>" +
-                "<msMessage>" + msMessage + "</msMessage>" +
+                "<msMessage>" + System.Security.SecurityElement.Escape(msMessage) + "</msMessage>" +
                 "<canCancel>" + mbCanCancel.ToString() + "</canCancel>" +
                 "<uploadResult>" + miUploadResult.ToString() + "</uploadResult>" +
                 "<upgradeResult>" + miUpgradeResult.ToString() + "</upgradeResult>" +
@@ -528,6 +528,7 @@ namespace nsLanneVel
         private Queue mqExpecting = new Queue();
         private readonly object moExpectingQueueLock = new object();
         private string msSyncResponse;
+        private commandCall mSyncCall;
         private readonly object moSyncResponseLock = new object();
         private AutoResetEvent areResponseReady = new AutoResetEvent(false);
         private readonly object moTransactLock = new object();
@@ -743,13 +744,16 @@ namespace nsLanneVel
             // Timeout for its reply.
             if (mbInsideTimer) return;
 
+            // Read before moRenewLock is taken: Close takes moRenewLock while it holds
+            // moIsConnectedLock, so the other order here could deadlock with it.
+            bool connected = this.IsConnected;
             lock (moRenewLock)
             {
                 mbInsideTimer = true;
                 //  stop timer
                 mRenewTimer.Change(-1, -1);
 
-                if (!this.KeepNetworkConnectionAlive || !this.IsConnected || !mbIsLogged)
+                if (!this.KeepNetworkConnectionAlive || !connected || !mbIsLogged)
                 {
                     mbInsideTimer = false;
                     return;
@@ -762,8 +766,8 @@ namespace nsLanneVel
 
             if (resp != "\0")
             {
-                raiseDisconnected("Watchdog failed.  Closing socket...");
                 Close(false, true);
+                raiseDisconnected("Watchdog failed.  Closing socket...");
                 mbInsideTimer = false;
                 return;
             }
@@ -810,6 +814,7 @@ namespace nsLanneVel
                 catch (Exception e)
                 {
                     AlienLog.WriteLine(mbAlienLog, "myClient.Open()1: " + e.Message);
+                    if (mSocket != null) mSocket.Close();
                     return -1;
                 }
 
@@ -1018,7 +1023,15 @@ namespace nsLanneVel
 
                         mbConnected = false;
                         mbIsLogged = false;
-
+                        // Commands still queued or waiting for a reply belong to this session
+                        // only, so the next one does not match its replies to them.
+                        lock (moExpectingQueueLock)
+                        {
+                            mqExpecting.Clear();
+                        }
+                        mWriteLock.AcquireWriterLock(-1);
+                        mqWrite.Clear();
+                        mWriteLock.ReleaseWriterLock();
 
                         if (mSocket != null)
                         {
@@ -1116,6 +1129,7 @@ namespace nsLanneVel
                     //  else got new command to write
                     if (mSocket == null || !mSocket.Connected)
                     {
+                        Close(false, true);
                         raiseDisconnected("Device disconnected.");
                         break;
                     }
@@ -1198,6 +1212,7 @@ namespace nsLanneVel
             catch (Exception e)
             {
                 AlienLog.WriteLine(mbAlienLog, "myClient.writeCallback(): " + e.Message);
+                Close(false, true);
                 raiseDisconnected("Device disconnected.");
             }
         }
@@ -1310,9 +1325,14 @@ namespace nsLanneVel
                         {
                             lock (moSyncResponseLock)
                             {
-                                msSyncResponse = line;
+                                // A reply whose transaction has timed out and been followed by
+                                // another is dropped, so it is not taken as the newer reply.
+                                if (cc == mSyncCall)
+                                {
+                                    msSyncResponse = line;
+                                    areResponseReady.Set();
+                                }
                             }
-                            areResponseReady.Set();
                             AlienLog.WriteLine(mbAlienLog, "Returning synchronous message: " + line.Replace("\0", @"[\0]"));
                         }
                         else
@@ -1405,10 +1425,18 @@ namespace nsLanneVel
 
             lock (moTransactLock)
             {
+                commandCall call = new commandCall(msg, true);
+                lock (moSyncResponseLock)
+                {
+                    // A late reply to an earlier transaction may have filled the slot already.
+                    mSyncCall = call;
+                    msSyncResponse = null;
+                    areResponseReady.Reset();
+                }
                 mWriteLock.AcquireWriterLock(-1);
                 try
                 {
-                    mqWrite.Enqueue(new commandCall(msg, true));
+                    mqWrite.Enqueue(call);
                     mGotNewCommandARE.Set();
                 }
                 catch (Exception e)

@@ -39,11 +39,10 @@ namespace nsLanneVel
 
         private void OnBeginReceiveFrom(IAsyncResult ar)
         {
+            ReceiveState state = ar.AsyncState as ReceiveState;
 
             try
             {
-                ReceiveState state = ar.AsyncState as ReceiveState;
-
                 // Overwritten by EndReceiveFrom with the sender's address.
                 EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
 
@@ -57,14 +56,15 @@ namespace nsLanneVel
                     string s = Encoding.UTF8.GetString(state.Buffer);
                     s = s.Replace("\0", "");
                     RaiseEvent(new NewMessage(endPoint, s));
-
-                    // Wakes OnProcessRequest. If the callback throws before this point, the wait
-                    // there is never released.
-                    state.SetEvent();
                 }
             }
             catch
             {
+            }
+            finally
+            {
+                // Wakes OnProcessRequest, also when the receive failed or the client was closed.
+                state.SetEvent();
             }
         }
 
@@ -90,6 +90,7 @@ namespace nsLanneVel
             catch
             {
             }
+            evt.Close();
             // A short pause between receives, so failures do not spin the thread.
             Thread.Sleep(10);
         }
@@ -100,8 +101,8 @@ namespace nsLanneVel
                 mUdpClient.DropMulticastGroup(_multicastAddress);
 
             mUdpClient.Close();
-            // Calls back into the public Dispose. The _disposed guard stops it from recursing.
-            Dispose();
+            // The base clears the state, so the listen loop ends.
+            base.Dispose(disposing);
         }
 
         private class ReceiveState

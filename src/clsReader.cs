@@ -473,6 +473,9 @@ namespace nsLanneVel
                     this.Disconnect();
                     throw new Exception("Login failed.  Disconnected.");
                 }
+                // The keep-alive ping is timed from the reader's NetworkTimeout, as Login does.
+                if (mbKeepNetworkConnectionAlive)
+                    adjustNetworkRenewInterval(null);
             }
             else
             {
@@ -581,7 +584,9 @@ namespace nsLanneVel
         private bool secureLogin(object username, object password)
         {
             bool bRet = false;
-            string response = null;
+            // Stays as it is when no login is made (a null password) or the login throws, and
+            // then counts as a rejected login.
+            string response = "Invalid login.";
             string sUname = username as string;
             string sPasswd = null;
             // Tracks the unmanaged BSTR copy of a SecureString so the finally block can wipe and
@@ -623,8 +628,8 @@ namespace nsLanneVel
                 ip = IntPtr.Zero;
             }
 
-            // Only a reply containing "invalid", in any case, counts as a rejected login. An
-            // exception during login, which leaves response null, still returns true here.
+            // Only a reply containing "invalid", in any case, counts as a rejected login. A null
+            // response is login's answer to a successful login.
             if (response != null && response.ToLower().IndexOf("invalid") != -1)
             {
                 if (Disconnected != null)
@@ -1002,7 +1007,8 @@ namespace nsLanneVel
                 if (response == null) return null;
 
                 string response1 = null;
-                string[] responses = response.Split('=');
+                // A one-line reply "Name = value" gives its value, even when the value holds '='.
+                string[] responses = response.Trim('\0', '\r', '\n').IndexOf('\n') < 0 ? response.Split(new char[] { '=' }, 2) : response.Split('=');
                 if (responses.Length == 0)
                 {
                     response1 = response.Replace("" + (char)0x00, "");
@@ -1134,9 +1140,14 @@ namespace nsLanneVel
             // to 60 s for this one call and set back afterwards.
             int oldTimeout = ComTimeOutInterval;
             ComTimeOutInterval = 60000;
-            string response = SendReceive("FactorySettings", false);
-            ComTimeOutInterval = oldTimeout;
-            return response;
+            try
+            {
+                return SendReceive("FactorySettings", false);
+            }
+            finally
+            {
+                ComTimeOutInterval = oldTimeout;
+            }
         }
 
         public string Ping(string saddress)
@@ -1611,7 +1622,10 @@ namespace nsLanneVel
             mSerialCom.PortName = msComPort;
             mSerialCom.Timeout = this.miComTimeout;
 
-            mSerialCom.Open(this.SerialPort);
+            if (mSerialCom.Open(this.SerialPort) != 0)
+            {
+                throw new Exception("Can't open " + msComPort);
+            }
             // The port number is read from the single character after "COM". For example, "COM3:"
             // gives 3, so only one-digit port numbers are stored correctly.
             mReaderInfo.ComPort = int.Parse(msComPort.Substring(3, 1));
@@ -1745,6 +1759,7 @@ namespace nsLanneVel
                         }
                         mTelnetCom = new cTcpClient(mbAlienLog);
                         mTelnetCom.Timeout = this.miComTimeout;
+                        mTelnetCom.KeepNetworkConnectionAlive = mbKeepNetworkConnectionAlive;
                         // The client's Open returns 0 on success.
                         int j = mTelnetCom.Open(mReaderInfo.IPAddress, mReaderInfo.TelnetPort);
                         if (j == 0)
@@ -1859,6 +1874,7 @@ namespace nsLanneVel
                         }
                         mTelnetCom = new cTcpClient(mbAlienLog);
                         mTelnetCom.Timeout = this.miComTimeout;
+                        mTelnetCom.KeepNetworkConnectionAlive = mbKeepNetworkConnectionAlive;
                         mTelnetCom.Open(mReaderInfo.IPAddress, mReaderInfo.TelnetPort);
                         mbConnected = mTelnetCom.IsConnected;
                         if (mbConnected)
@@ -4065,9 +4081,9 @@ namespace nsLanneVel
         /// </summary>
         public void UpgradeFirmware(string fullPath)
         {
-            // The name is checked before the null and existence checks below, and the match
-            // ignores case.
-            if(!fullPath.ToLower().EndsWith("tar.aef"))
+            // The name is checked before the existence check below, and the match ignores case.
+            // A null path is left to the check for it below.
+            if(fullPath != null && !fullPath.ToLower().EndsWith("tar.aef"))
             {
                 throw new Exception("Bad firmware file name.  Must end with '.tar.aef'");
             }
@@ -4105,6 +4121,9 @@ namespace nsLanneVel
             {
                 mUpgradeInfo = new UpgradeInfo ();
                 mUpgradeInfo.Message = "Starting firmware upgrade...";
+                // A failure after an earlier upgrade's reporter had ended leaves this flag set,
+                // and the new reporter would stop at once.
+                mbUpgradeException = false;
 
                 // The reporter polls mUpgradeInfo and raises UpgradeProgress from its
                 // ProgressChanged event. It is started before any reader work begins.
@@ -4314,13 +4333,13 @@ namespace nsLanneVel
                         catch { }
 
                         // An unparsable IP is reported through the completion handler as a failed
-                        // upload. The code still goes on with the raw string if it is not null.
+                        // upload, and the upgrade goes no further.
                         if (ip == null)
                         {
                             mUpgrader_FirmwareUploadCompleted(new UpgradeInfo(0, "Invalid reader's IPAddress retrieved.",
                                 false, -1, -1, true, false));
                         }
-                        if (readerIP != null)
+                        if (ip != null)
                         {
                             // The reader's idle timeout is raised to its largest value so the
                             // session survives a long upload. The captured value is restored

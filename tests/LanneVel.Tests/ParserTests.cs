@@ -155,6 +155,12 @@ namespace LanneVel.Tests
             Assert.Equal(eIOType.DO, single.IOType);
             Assert.Equal("3", single.Value);
             Assert.Equal("10.0.0.5", single.MACAddress);
+
+            //  the newer text layout carries the device address as a field; an XML event keeps its own
+            events = AlienUtils.ParseMultipleIOEvents("192.168.2.31 IO: DI, Time: t3, Data: 1, MACAddress: 00:02:2d:51:b3:06\n");
+            Assert.Equal("1", events[0].Value);
+            single = AlienUtils.ParseAlienIOEvent("<IO><Type>DI</Type><Data>1</Data><MACAddress>m</MACAddress></IO>");
+            Assert.Equal("m", single.MACAddress);
         }
 
         [Fact]

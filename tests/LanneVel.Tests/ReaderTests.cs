@@ -68,6 +68,10 @@ namespace LanneVel.Tests
 
                 e = Assert.Throws<Exception>(() => reader.ConnectAndLogin("127.0.0.1", FreePort(), "alien", "password"));
                 Assert.Equal("Connection failed.", e.Message);
+
+                e = Assert.Throws<Exception>(() => reader.ConnectAndLogin("127.0.0.1", standIn.Port, "alien", null));
+                Assert.Equal("Login failed.  Disconnected.", e.Message);
+                Assert.False(reader.IsConnected);
             }
         }
 
@@ -153,6 +157,15 @@ namespace LanneVel.Tests
                 Assert.True(raised.WaitOne(5000));
                 Assert.StartsWith("Notify Error:", channelDown);
                 Assert.DoesNotContain("NotifyNow", channelDown);
+
+                //  a reply that comes after its command timed out is not taken as the next one's
+                int timeout = reader.ComTimeOutInterval;
+                reader.ComTimeOutInterval = 0;
+                e = Assert.Throws<Exception>(() => reader.SendReceive("Get ReaderName", false));
+                Assert.Contains("Timeout", e.Message);
+                reader.ComTimeOutInterval = timeout;
+                Thread.Sleep(500);
+                Assert.Equal("Stand-in reader, network family ALR-9900", reader.ReaderType);
 
                 //  "Bye!" ends the session
                 var disconnected = new List<string>();
@@ -399,12 +412,30 @@ namespace LanneVel.Tests
                         Assert.Equal("StandIn", kept.SendReceive("Get ReaderName", false));
                     }
                 }).Wait(20000));
+                //  a reader that connects now pings as the timeout asks, unless it was told not to
+                //  before it connected; one whose ping goes unanswered closes its socket
+                clsReader late = StandIn.Connect(standIn);
+                var off = new clsReader { KeepNetworkConnectionAlive = false };
+                off.InitOnNetwork("127.0.0.1", standIn.Port);
+                off.Connect();
+                Assert.True(off.Login("alien", "password"));
+                clsReader unanswered = StandIn.Connect(standIn);
+                var closed = new List<string>();
+                unanswered.Disconnected += message => closed.Add(message);
+                unanswered.ComTimeOutInterval = 0;
                 Thread.Sleep(8000);
                 Assert.True(dropped);
                 Assert.False(idle.IsConnected);
                 Assert.True(kept.IsConnected);
                 Assert.Equal("StandIn", kept.SendReceive("Get ReaderName", false));
+                Assert.True(late.IsConnected);
+                Assert.False(off.IsConnected);
                 kept.Disconnect();
+                late.Disconnect();
+                Assert.Equal(new[] { "Watchdog failed.  Closing socket..." }, closed);
+                standIn.Reboot();
+                Thread.Sleep(500);
+                Assert.Single(closed);
             }
         }
     }

@@ -113,10 +113,23 @@ namespace LanneVel.Tests
 
                 //  the next upgrade runs in full: the reader refuses the empty file
                 reader.SendReceive("Set ReaderType = Stand-in reader, network family ALR-9900", false);
-                UpgradeInfo done = Upgrade(reader, Firmware("empty.tar.aef", 0), () => { });
+                string file = Firmware("empty.tar.aef", 0);
+                UpgradeInfo done = Upgrade(reader, file, () => { });
                 Assert.Equal(1, done.UploadResult);
                 Assert.Equal("The firmware file is empty.", done.Message);
                 Assert.True(done.Cancelled);
+                //  the upgrade has let go of the file
+                new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+                reader.Disconnect();
+            }
+
+            //  a reader that refuses the upload's connection still ends the upgrade
+            using (var standIn = StandIn.Start())
+            {
+                clsReader reader = StandIn.Connect(standIn);
+                UpgradeInfo done = Upgrade(reader, Firmware("refused.tar.aef", 10), () => { });
+                Assert.True(done.Cancelled);
+                Assert.False(reader.IsUpgrading);
                 reader.Disconnect();
             }
         }
