@@ -1129,8 +1129,12 @@ namespace nsLanneVel
                     //  else got new command to write
                     if (mSocket == null || !mSocket.Connected)
                     {
-                        Close(false, true);
-                        raiseDisconnected("Device disconnected.");
+                        // After a Close there is nothing left to close or to report.
+                        if (this.IsConnected)
+                        {
+                            Close(false, true);
+                            raiseDisconnected("Device disconnected.");
+                        }
                         break;
                     }
                     mWriteLock.AcquireWriterLock(-1);
@@ -1212,8 +1216,11 @@ namespace nsLanneVel
             catch (Exception e)
             {
                 AlienLog.WriteLine(mbAlienLog, "myClient.writeCallback(): " + e.Message);
-                Close(false, true);
-                raiseDisconnected("Device disconnected.");
+                if (this.IsConnected)
+                {
+                    Close(false, true);
+                    raiseDisconnected("Device disconnected.");
+                }
             }
         }
         #endregion Write Thread

@@ -718,6 +718,8 @@ namespace ReaderStandIn
 
             byte[] bytes = Encoding.ASCII.GetBytes(reply);
             response.ContentType = "text/plain";
+            //  the reader reboots after an upgrade, so the connection is not kept for another request
+            response.KeepAlive = false;
             response.ContentLength64 = bytes.Length;
             response.OutputStream.Write(bytes, 0, bytes.Length);
             response.Close();

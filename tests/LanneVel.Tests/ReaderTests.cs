@@ -158,10 +158,12 @@ namespace LanneVel.Tests
                 Assert.StartsWith("Notify Error:", channelDown);
                 Assert.DoesNotContain("NotifyNow", channelDown);
 
-                //  a reply that comes after its command timed out is not taken as the next one's
+                //  a reply that comes after its command timed out is not taken as the next one's (a
+                //  reply can still beat a timeout of 0, so the command is sent until one times out)
                 int timeout = reader.ComTimeOutInterval;
                 reader.ComTimeOutInterval = 0;
-                e = Assert.Throws<Exception>(() => reader.SendReceive("Get ReaderName", false));
+                e = null;
+                while (e == null) e = Record.Exception(() => reader.SendReceive("Get ReaderName", false));
                 Assert.Contains("Timeout", e.Message);
                 reader.ComTimeOutInterval = timeout;
                 Thread.Sleep(500);
