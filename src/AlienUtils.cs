@@ -226,7 +226,7 @@ namespace nsLanneVel
                 sb.Replace("\r\n", "\0");   // replace with NULL character so we can split it
                 string crNotifyLf = sb.ToString();
                 char[] sep = new char[1];
-                sep[0] = Convert.ToChar(0);
+                sep[0] = chZero;
                 string[] list = crNotifyLf.Split(sep);
 
                 // figure out how many '#' strings we have
@@ -587,7 +587,7 @@ namespace nsLanneVel
                 // proceed to parse it
                 string crNotifyLf = sSettings.Replace("\r\n", "\0");
                 char[] sep = new char[1];
-                sep[0] = Convert.ToChar(0);
+                sep[0] = chZero;
                 string[] list = crNotifyLf.Split(sep);
 
                 foreach (string settingString in list)
@@ -643,7 +643,7 @@ namespace nsLanneVel
                 // proceed to parse it
                 string crNotifyLf = sSettings.Replace("\r\n", "\0");
                 char[] sep = new char[1];
-                sep[0] = Convert.ToChar(0);
+                sep[0] = chZero;
                 string[] list = crNotifyLf.Split(sep);
 
                 foreach (string settingString in list)

@@ -1011,15 +1011,15 @@ namespace nsLanneVel
                 string[] responses = response.Trim('\0', '\r', '\n').IndexOf('\n') < 0 ? response.Split(new char[] { '=' }, 2) : response.Split('=');
                 if (responses.Length == 0)
                 {
-                    response1 = response.Replace("" + (char)0x00, "");
+                    response1 = response.Replace("" + zeroChar, "");
                 }
                 else if (responses.GetUpperBound(0) == 1)
                 {
-                    response1 = responses[1].Replace("\r\n" + (char)0x00, "").Trim();
+                    response1 = responses[1].Replace("\r\n" + zeroChar, "").Trim();
                 }
                 else
                 {
-                    response1 = response.Replace("\r\n" + (char)0x00, "");
+                    response1 = response.Replace("\r\n" + zeroChar, "");
                 }
 
                 return response1;
@@ -1055,11 +1055,11 @@ namespace nsLanneVel
                     // CRLF added only if missing.
                     if (data.EndsWith("\r\n"))
                     {
-                        s = Convert.ToChar(0x01) + data;
+                        s = oneChar + data;
                     }
                     else
                     {
-                        s = Convert.ToChar(0x01) + data + "\r\n";
+                        s = oneChar + data + "\r\n";
                     }
                 }
                 try
@@ -1705,9 +1705,9 @@ namespace nsLanneVel
                         // recomputed from the reply right after.
                         this.mbConnected = true; //we are lying slightly so the transaction could succeed below
 
-                        string testcmd = "" + (char)0x01 + "Get Readername\r\n";
+                        string testcmd = "" + oneChar + "Get Readername\r\n";
                         // The test reply must end with CRLF followed by NUL within 1 s.
-                        string tmpResponse = mSerialCom.SendReadToWithTimeout(testcmd, "\r\n" + (char)0x00, 1000);
+                        string tmpResponse = mSerialCom.SendReadToWithTimeout(testcmd, "\r\n" + zeroChar, 1000);
                         mbConnected = (tmpResponse != null) ? true : false;
 
                         if (mbConnected == false)
@@ -1831,7 +1831,7 @@ namespace nsLanneVel
                         System.Threading.Thread.Sleep(10);
 
                         this.mbConnected = true; //we are lying slightly so the transaction will succeed below
-                        string s = mSerialCom.TransactSync("" + (char)0x01 + "Get Readername\r\n"); //synchronous check
+                        string s = mSerialCom.TransactSync("" + oneChar + "Get Readername\r\n"); //synchronous check
                         if (mbConnected && !string.IsNullOrEmpty(s))
                         {
                             int iPos = s.IndexOf("=");
@@ -4194,7 +4194,7 @@ namespace nsLanneVel
 
                         // The full settings dump is taken raw, without SendReceive's formatting,
                         // so it can be parsed into key/value pairs.
-                        string cmd = "" + (char)0x01 + "Info" + "\r\n";
+                        string cmd = "" + oneChar + "Info" + "\r\n";
                         string response = null;
                         if (ReaderSettings.InterfaceType == ComInterface.enumSerial)
                         {
