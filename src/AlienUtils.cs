@@ -979,9 +979,8 @@ namespace nsLanneVel
                 return null;
 
             Queue<AlienIOInfo> queue = new Queue<AlienIOInfo>();
-            string removeNull = sIOevents;
             // Split is on LF only, so a trailing CR stays in the last value of the line.
-            string[] sEvents = removeNull.Split('\n');   // split each string at the line feed (\r - \n)
+            string[] sEvents = sIOevents.Split('\n');   // split each string at the line feed (\r - \n)
 
             try
             {
@@ -1407,10 +1406,9 @@ namespace nsLanneVel
 
             // split at CRLF
 
-            string sTempString = taglist;
             // Empty lines are removed by the split, so only non-empty lines reach the tag parser.
             // A parse failure that throws stops the whole list.
-            string[] sa = sTempString.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] sa = taglist.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             TagInfo ti;
             if (sa != null)
             {
@@ -1466,11 +1464,10 @@ namespace nsLanneVel
             ArrayList seperatorVal = new ArrayList();
 
             //now split it into $format.  
-            string ss = customFormat;
             // Splitting on '$' gives literal text first, then pieces shaped "{VAR}delim". For
             // "Tag:${TAGID}, ${TX}" the pieces are "Tag:", "{TAGID}, " and "{TX}". TAGID ends at
             // ", " and TX takes the rest.
-            string[] sc = ss.Split('$');
+            string[] sc = customFormat.Split('$');
 
             for (int i = 0; i < sc.Length; i++)
             {

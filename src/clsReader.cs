@@ -1708,7 +1708,7 @@ namespace nsLanneVel
                         string testcmd = "" + oneChar + "Get Readername\r\n";
                         // The test reply must end with CRLF followed by NUL within 1 s.
                         string tmpResponse = mSerialCom.SendReadToWithTimeout(testcmd, "\r\n" + zeroChar, 1000);
-                        mbConnected = (tmpResponse != null) ? true : false;
+                        mbConnected = tmpResponse != null;
 
                         if (mbConnected == false)
                         {
@@ -2280,11 +2280,7 @@ namespace nsLanneVel
                 if (mbAccumulateTags)
                 {
                     TagInfo[] ta = null;
-                    int i = AlienUtils.ParseTagList(tl, out ta);
-                    if (ta != null)
-                    {
-                        int l = ta.Length;
-                    }
+                    AlienUtils.ParseTagList(tl, out ta);
                 }
                 return tl;
             }
@@ -2307,8 +2303,7 @@ namespace nsLanneVel
         {
             get
             {
-                string sResponse = SendReceive("Get TagListAntennaCombine", false);
-                return sResponse;
+                return SendReceive("Get TagListAntennaCombine", false);
             }
             set
             {
@@ -3888,10 +3883,9 @@ namespace nsLanneVel
             set
             {
                 string s = null;
-                int i = value;
                 // Only the five supported rates are accepted. They are sent as codes 0 to 4, with
                 // 115200 as "0" and 9600 as "4".
-                switch (i)
+                switch (value)
                 {
                     case 115200:
                         s = "0";
@@ -3909,7 +3903,7 @@ namespace nsLanneVel
                         s = "4";
                         break;
                     default:
-                        throw new Exception("Unknown value : " + (int)value);
+                        throw new Exception("Unknown value : " + value);
                 }
 
                 SendReceive("Set BaudRate = " + s, false);
