@@ -20,7 +20,7 @@ namespace nsLanneVel
         internal virtual string ClassName { get { return ("CBaseConnectionToReader"); } }
 
         // 2.2.0 - make timeout member common to both IP and Serial connections
-        private int miTimeout = 60000; // milliseconds
+        private int miTimeout = AlienUtils.DEFAULT_TIMEOUT; // milliseconds
 
         // must be thread safe
         internal virtual int Timeout { get { return (miTimeout); } set { miTimeout = value; } }

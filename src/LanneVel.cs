@@ -540,7 +540,7 @@ namespace nsLanneVel
         /// </summary>
         private readonly char charOne = Convert.ToChar(1);
         //  configurable parameters
-        private int mTimeoutInterval = 60000;
+        private int mTimeoutInterval = AlienUtils.DEFAULT_TIMEOUT;
         private int miPort = 23;
         //  sockets
         private Socket mSocket;
@@ -1507,9 +1507,6 @@ namespace nsLanneVel
     public interface IReaderCOM { }
     public interface IAlienReaderEvents { }
 
-    /// <summary>
-    /// eUnknown stays first: after an upgrade the settings are saved only when the state is 0.
-    /// </summary>
     public enum eReaderState
     {
         eUnknown,

@@ -4871,9 +4871,9 @@ namespace nsLanneVel
                     {
                         mUpgradeInfo = info;    //report connection one last time...
                     }
-                    // The settings are saved to flash only when mReaderState is 0. The success
-                    // message requires the save reply to contain "have been saved to".
-                    if (info.mReaderState == 0)
+                    // The settings are saved to flash only when mReaderState is eUnknown. The
+                    // success message requires the save reply to contain "have been saved to".
+                    if (info.mReaderState == eReaderState.eUnknown)
                     {
                         string str = null;
                         try
