@@ -8,7 +8,7 @@ namespace nsLanneVel
 
         internal CBaseConnectionToReader ()
         {
-    }
+        }
 
         /// <summary>
         /// Nothing in this class ever sets mbConnected, so the base value stays false.
@@ -39,7 +39,7 @@ namespace nsLanneVel
         }
 
         internal virtual void Close ()
-            {
+        {
         }
 
         internal virtual void Send (
@@ -60,7 +60,7 @@ namespace nsLanneVel
         internal virtual string TransactSync (
             string strToSend)
         {
-            return ("");        
+            return ("");
         }
 
         internal virtual void Dispose ()

@@ -18,9 +18,8 @@ namespace nsLanneVel
 
         internal MyUdpListener(IPAddress multicastAddress, int port)
         {
-
-                // Binds the local port at once, so the constructor throws if the port is in use.
-                mUdpClient = new UdpClient(port);
+            // Binds the local port at once, so the constructor throws if the port is in use.
+            mUdpClient = new UdpClient(port);
 
             if (multicastAddress != null)
             {

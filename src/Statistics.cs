@@ -2,7 +2,8 @@ using System;
 using System.Threading;
 
 namespace nsLanneVel
-{    public class AlienStatistics
+{
+    public class AlienStatistics
     {
         public AlienStatistics()
         {
@@ -147,7 +148,7 @@ namespace nsLanneVel
         public string Name { get { return (msName); } set { lock (moPadLock) msName = value; } }
         // the Unique Read Count is no longer calculated in current readers
         // use reportUniqueTags = 1, and io node count instead
-            [Obsolete("For current Alien readers this value is not calculated and is always -1")]
+        [Obsolete("For current Alien readers this value is not calculated and is always -1")]
         public long UniqueReadCount { get { return (mlUniqueReadCount); } }
         public long ReadCount { get { return (mlReadCount); } }
         public long WriteCount { get { return (mlWriteCount); } }

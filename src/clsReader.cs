@@ -264,12 +264,10 @@ namespace nsLanneVel
             if (data.IndexOf("Notify Error:") != -1 ||
                 data.IndexOf("Error: Notify retries exceeded.") != -1)
             {
-                {
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(myPooledEvent), data);
-                    // A 1 ms yield that gives the queued work item a chance to start before this
-                    // receive thread continues.
-                    Thread.Sleep(1);    //somewhat adjusts the threading behaviour
-                }
+                ThreadPool.QueueUserWorkItem(new WaitCallback(myPooledEvent), data);
+                // A 1 ms yield that gives the queued work item a chance to start before this
+                // receive thread continues.
+                Thread.Sleep(1);    //somewhat adjusts the threading behaviour
             }
         }
 
@@ -283,10 +281,8 @@ namespace nsLanneVel
             if (data.IndexOf("Notify Error:") != -1 ||
                 data.IndexOf("Notify retries exceeded") != -1)
             {
-                {
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(myPooledEvent), data);
-                    Thread.Sleep(1);    //somewhat adjusts the threading behaviour
-                }
+                ThreadPool.QueueUserWorkItem(new WaitCallback(myPooledEvent), data);
+                Thread.Sleep(1);    //somewhat adjusts the threading behaviour
                 return;
             }
 
