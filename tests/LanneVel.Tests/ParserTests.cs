@@ -8,7 +8,7 @@ using Xunit;
 namespace LanneVel.Tests
 {
     /// <summary>
-    /// J12 AlienUtils's parsers, J13 GetRegistryComs, J7 AlienStatistics and J14 UpgradeInfo.
+    /// AlienUtils's parsers, GetRegistryComs, AlienStatistics and UpgradeInfo's reports.
     /// </summary>
     public class ParserTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace LanneVel.Tests
 {
     /// <summary>
-    /// Jobs J1 and J3 to J9 through clsReader, over TCP, against the in-process reader stand-in.
+    /// clsReader over TCP, against the in-process reader stand-in.
     /// </summary>
     public class ReaderTests
     {

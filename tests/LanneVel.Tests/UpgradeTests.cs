@@ -8,7 +8,7 @@ using Xunit;
 namespace LanneVel.Tests
 {
     /// <summary>
-    /// J10, the network firmware upgrade. The library posts to port 80 of the reader's IPAddress,
+    /// The network firmware upgrade. The library posts to port 80 of the reader's IPAddress,
     /// so these tests run one at a time, with the stand-in's HTTP side on 127.0.0.1:80.
     /// </summary>
     public class UpgradeTests
