@@ -4322,13 +4322,6 @@ namespace nsLanneVel
                         }
                         catch { }
 
-                        // An unparsable IP is reported through the completion handler as a failed
-                        // upload, and the upgrade goes no further.
-                        if (ip == null)
-                        {
-                            mUpgrader_FirmwareUploadCompleted(new UpgradeInfo(0, "Invalid reader's IPAddress retrieved.",
-                                false, -1, -1, true, false));
-                        }
                         if (ip != null)
                         {
                             // The reader's idle timeout is raised to its largest value so the
@@ -4354,7 +4347,13 @@ namespace nsLanneVel
                             }
                         }
                         else
+                        {
+                            // An unparsable IP is reported through the completion handler as a
+                            // failed upload, and the upgrade goes no further.
+                            mUpgrader_FirmwareUploadCompleted(new UpgradeInfo(0, "Invalid reader's IPAddress retrieved.",
+                                false, -1, -1, true, false));
                             throw new Exception("Can't obtain reader's IP Address.");
+                        }
                     }
                     else
                     {
